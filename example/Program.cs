@@ -33,7 +33,7 @@ public class Host
         Player.RightHand = new Transform();
         SpawnNpc(5.0f);
         SpawnNpc(10.0f);
-        Time.time += 1.0f;
+        Time.time += 1.0f; // loading time
         _main.OnSceneWasInitialized(0, "Scene");
     }
 
