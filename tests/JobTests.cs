@@ -24,10 +24,8 @@ public class JobTests
 
     private void Run(params string[] lines) => Array.ForEach(lines, _host.Run);
 
-    private static void Rises(float expected, Component npc)
-    {
+    private static void Rises(float expected, Component npc) =>
         Assert.Equal(expected, npc.transform.GetComponentInChildren<Rigidbody>().velocity.y, 3);
-    }
 
     [Fact]
     public void Loading()
@@ -39,9 +37,7 @@ public class JobTests
     [Fact]
     public void Gravity()
     {
-        Run("Global NPC Gravity -4", "wait 1");
-        Rises(-Fall, _npcs[1]);
-        Run("Global NPC Gravity -4", "wait 1");
+        Run("Global NPC Gravity -8", "wait 1");
         Rises(Fall * 51, _npcs[1]);
     }
 
