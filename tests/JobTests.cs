@@ -73,8 +73,10 @@ public class JobTests
         _npcs[0].GetComponentInParent<PuppetMaster>().muscleWeight = 0.6f;
         Run("Ragdolls");
         _host.SpawnNpc(20.0f);
+        Object.Destroy(_npcs[1]);
         Run("wait 0.75");
         Assert.Contains("at 20: brain off, muscle weight 0,", _host.State());
+        Assert.True(_npcs[1].enabled);
         Run("Ragdolls");
         Assert.Contains("at 5: brain off, muscle weight 0.6,", _host.State());
     }

@@ -292,6 +292,11 @@ public class Main : MelonMod
 
         foreach (var id in stale)
         {
+            if (_npcs[id].Brain != null)
+            {
+                Ragdoll(_npcs[id], false);
+            }
+
             _npcs.Remove(id);
         }
     }
