@@ -167,11 +167,10 @@ public class Main : MelonMod
         }
 
         var aim = hand.transform;
-        var rays = Physics.RaycastAll(aim.position, aim.forward, ShotRange);
 
         AIBrain nearest = null;
         var nearestDist = float.MaxValue;
-        foreach (var hit in rays)
+        foreach (var hit in Physics.RaycastAll(aim.position, aim.forward, ShotRange))
         {
             var brain = hit.collider.GetComponentInParent<AIBrain>();
             if (brain == null || hit.distance >= nearestDist)
@@ -189,8 +188,7 @@ public class Main : MelonMod
         }
 
         var launch = Vector3.up * (BaseLaunchSpeed * _velocityMult);
-        var bodies = nearest.transform.root.GetComponentsInChildren<Rigidbody>();
-        foreach (var rb in bodies)
+        foreach (var rb in nearest.transform.root.GetComponentsInChildren<Rigidbody>())
         {
             if (rb != null && !rb.isKinematic)
             {
@@ -271,8 +269,7 @@ public class Main : MelonMod
             }
 
             npc.Bodies.Clear();
-            var rigidbodies = root.GetComponentsInChildren<Rigidbody>();
-            foreach (var rb in rigidbodies)
+            foreach (var rb in root.GetComponentsInChildren<Rigidbody>())
             {
                 if (rb != null)
                 {
