@@ -26,10 +26,10 @@ public class Main : MelonMod
 
     private readonly Dictionary<int, Npc> _npcs = new();
 
-    private static float _npcGravity = 1.0f;
+    private static float _npcGravity = DefaultGravity;
     private static bool _ragdolls;
     private static bool _launcher;
-    private static float _velocityMult = 1.0f;
+    private static float _velocityMult = DefaultVelocityMult;
 
     private const float DefaultGravity = 1.0f;
     private const bool DefaultRagdolls = false;
@@ -59,11 +59,11 @@ public class Main : MelonMod
     private void SetupMenu()
     {
         var page = Page.Root.CreatePage("GravControl", Color.cyan);
-        _gravElement = page.CreateFloat("Global NPC Gravity", Color.white, 1.0f, 0.25f,
+        _gravElement = page.CreateFloat("Global NPC Gravity", Color.white, DefaultGravity, 0.25f,
             -3.0f, 5.0f, v => _npcGravity = v);
-        _ragdollElement = page.CreateBool("Ragdolls", Color.yellow, false, v => SetRagdolls(v));
-        _launcherElement = page.CreateBool("NPC Launcher (Hand Gun)", Color.green, false, v => _launcher = v);
-        _velElement = page.CreateFloat("NPC Velocity Multiplier", Color.white, 1.0f, 0.5f,
+        _ragdollElement = page.CreateBool("Ragdolls", Color.yellow, DefaultRagdolls, v => SetRagdolls(v));
+        _launcherElement = page.CreateBool("NPC Launcher (Hand Gun)", Color.green, DefaultLauncher, v => _launcher = v);
+        _velElement = page.CreateFloat("NPC Velocity Multiplier", Color.white, DefaultVelocityMult, 0.5f,
             0.5f, 10.0f, v => _velocityMult = v);
         page.CreateFunction("Reset", Color.red, ResetAll);
     }
